@@ -52,6 +52,7 @@ namespace Torritix.TechHub.Plugins
         public CableDiagnostic(IAgent agent)
             : base(LogId, CableDiagnosticInfo.Guid)
         {
+            _agent = agent;
             _log.Verbose("Constructed CableDiagnostic");
 
             // The dependency is resolved on first use of Value. If it is missing, the exception is
