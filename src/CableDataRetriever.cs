@@ -282,17 +282,14 @@ public class CableDataRetriever : DebugExProperty, ICableDataRetriever
     private CableState GetPaidStatus(CableName name, ResultSource source)
     {
         // Each result property fetches new data from the PAID instance on every read, so these
-        // checks and the Get calls below may each see a different array. All four arrays must be
-        // present even though a call uses only one of the result sets, so missing history data
-        // also makes current results Na.
+        // checks and the Get calls below may each see a different array. Only the result set of
+        // the requested source must be present beside the supported and blocked sets.
         if (_paidSupportedFlags is null
             || _paidSupportedFlags is null
             || _paidBlockedFlags is null 
             || _paidBlockedFlags is null
-            || _paidResultsFlags is null
-            || _paidResultsFlags is null 
-            || _paidHistoryResultsFlags is null
-            || _paidHistoryResultsFlags is null)
+            || (source == ResultSource.CurrentResult && _paidResultsFlags is null)
+            || (source == ResultSource.HistoryResult && _paidHistoryResultsFlags is null))
         {
             return CableState.Na;
         }

@@ -43,12 +43,14 @@ public class CollectTests
     }
 
     [Fact]
-    public void MissingPaidSetGivesNaForEveryPaidCable()
+    public void MissingHistorySetGivesNaForHistoryAloneAndCurrentStillReads()
     {
-        Machine.Use("paid.supported=1111", "paid.blocked=0000", "paid.results=0000", "daci=Success 0x30105");
+        Machine.Use("paid.supported=1111", "paid.blocked=0000", "paid.results=0010", "daci=Success 0x30105");
         var data = Retriever();
 
-        Assert.All(Enum.GetValues<CableName>().Except(Wireless), name => Assert.Equal(CableState.Na, data.GetCurrentState(name)));
+        Assert.Equal(CableState.Connected, data.GetCurrentState(CableName.TriggerSystem));
+        Assert.Equal(CableState.Failed, data.GetCurrentState(CableName.LidOpenClose));
+        Assert.All(Enum.GetValues<CableName>().Except(Wireless), name => Assert.Equal(CableState.Na, data.GetHistoryState(name)));
     }
 
     [Theory]
