@@ -285,8 +285,6 @@ public class CableDataRetriever : DebugExProperty, ICableDataRetriever
         // checks and the Get calls below may each see a different array. Only the result set of
         // the requested source must be present beside the supported and blocked sets.
         if (_paidSupportedFlags is null
-            || _paidSupportedFlags is null
-            || _paidBlockedFlags is null 
             || _paidBlockedFlags is null
             || (source == ResultSource.CurrentResult && _paidResultsFlags is null)
             || (source == ResultSource.HistoryResult && _paidHistoryResultsFlags is null))
