@@ -3,8 +3,6 @@ using Torritix.TechHub.TelemetryData;
 
 namespace Torritix.TechHub.Plugins
 {
-    using Torritix.TechHub.TelemetryData;
-
     /// <summary>
     /// Supplies the current and historical state of each named cable.
     /// </summary>

@@ -5,8 +5,6 @@ using Torritix.TechHub.Common;
 
 namespace Torritix.TechHub.Plugins
 {
-    using System.Collections.Generic;
-    using System.Threading;
     using Torritix.Client.Framework.Interfaces;
     using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 
