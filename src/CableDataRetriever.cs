@@ -245,11 +245,11 @@ public class CableDataRetriever : DebugExProperty, ICableDataRetriever
                 return outputData.cbRes2;
             }
 
-            _log.Error("Failure during the Cable diagnostic").Debug($"{nameof(GetWirelessFlags)}: Call DACI unsuccessful");
+            _log.Error(CableDiagnostic.ErrorMessage).Debug($"{nameof(GetWirelessFlags)}: Call DACI unsuccessful");
         }
         catch (Exception e)
         {
-            _log.Error("Failure during the Cable diagnostic").Debug(e,$"{nameof(GetWirelessFlags)}: Unexpected error:");
+            _log.Error(CableDiagnostic.ErrorMessage).Debug(e,$"{nameof(GetWirelessFlags)}: Unexpected error:");
         }
 
         // Both the failure path and the exception path return 0, which GetDaciStatus treats as
@@ -327,7 +327,7 @@ public class CableDataRetriever : DebugExProperty, ICableDataRetriever
         {
             // An index beyond the length of any of the arrays makes Get throw, which lands here
             // and yields Na.
-            _log.Error("Failure during the Cable diagnostic").Debug(e, $"{nameof(GetPaidStatus)}: CableName is {name}, source is {source}");
+            _log.Error(CableDiagnostic.ErrorMessage).Debug(e, $"{nameof(GetPaidStatus)}: CableName is {name}, source is {source}");
         }
 
         return CableState.Na;
@@ -392,7 +392,7 @@ public class CableDataRetriever : DebugExProperty, ICableDataRetriever
         }
         catch (Exception e)
         {
-            _log.Error("Failure during the Cable diagnostic").Debug(e, $"{nameof(GetDaciStatus)}: CableName is {name}, source is {source}");
+            _log.Error(CableDiagnostic.ErrorMessage).Debug(e, $"{nameof(GetDaciStatus)}: CableName is {name}, source is {source}");
         }
 
         return CableState.Na;

@@ -94,7 +94,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception e)
             {
-                _log.Error("Failure during the Cable diagnostic").Debug(e, nameof(CollectData));
+                _log.Error(CableDiagnostic.ErrorMessage).Debug(e, nameof(CollectData));
                 return [];
             }
         }
