@@ -189,18 +189,18 @@ public class CableDataRetriever : DebugExProperty, ICableDataRetriever
     /// <summary>
     /// DaCi status flags for WiFi cables.
     /// </summary>
-    private uint _daciWirelessFlags => GetWirelessFlags();
+    private uint DaciWirelessFlags => GetWirelessFlags();
 
     /// <summary>
     /// Result of the tests from PAID.
     /// </summary>
-    private BitArray? _paidResultsFlags =>
+    private BitArray? PaidResultsFlags =>
         _cps?.PaidInstance?.GetTestsResults();
 
     /// <summary>
     /// History result of the tests from PAID.
     /// </summary>
-    private BitArray? _paidHistoryResultsFlags =>
+    private BitArray? PaidHistoryResultsFlags =>
         _cps?.PaidInstance?.GetTestsResultsHistory();
 
     /// <summary>
@@ -286,8 +286,8 @@ public class CableDataRetriever : DebugExProperty, ICableDataRetriever
         // the requested source must be present beside the supported and blocked sets.
         if (_paidSupportedFlags is null
             || _paidBlockedFlags is null
-            || (source == ResultSource.CurrentResult && _paidResultsFlags is null)
-            || (source == ResultSource.HistoryResult && _paidHistoryResultsFlags is null))
+            || (source == ResultSource.CurrentResult && PaidResultsFlags is null)
+            || (source == ResultSource.HistoryResult && PaidHistoryResultsFlags is null))
         {
             return CableState.Na;
         }
@@ -315,8 +315,8 @@ public class CableDataRetriever : DebugExProperty, ICableDataRetriever
 
             // A clear result bit means the test passed, so Connected; a set bit falls through to
             // Failed.
-            if ((source == ResultSource.CurrentResult && !_paidResultsFlags.Get(index))
-                || (source == ResultSource.HistoryResult && !_paidHistoryResultsFlags.Get(index)))
+            if ((source == ResultSource.CurrentResult && !PaidResultsFlags.Get(index))
+                || (source == ResultSource.HistoryResult && !PaidHistoryResultsFlags.Get(index)))
             {
                 return CableState.Connected;
             }
@@ -344,9 +344,9 @@ public class CableDataRetriever : DebugExProperty, ICableDataRetriever
     {
         var masks = _wifiControlList.FirstOrDefault(x => x.Name == name);
         // A zero flags word means the DACI call failed or returned nothing, so every wireless
-        // entry reports Na rather than NotSupported. Each read of _daciWirelessFlags issues a new
+        // entry reports Na rather than NotSupported. Each read of DaciWirelessFlags issues a new
         // DACI call, so this check and the later read may see different values.
-        if (masks is null || _daciWirelessFlags == 0)
+        if (masks is null || DaciWirelessFlags == 0)
         {
             return CableState.Na;
         }
@@ -364,7 +364,7 @@ public class CableDataRetriever : DebugExProperty, ICableDataRetriever
             // The enum values are bit positions, not masks: BitArray over one int maps bit 0 to
             // the lowest bit, so a flags value of 0x10101 sets positions 0, 8 and 16 and reads as
             // WiFi switch supported and switched on.
-            var wifiStateBitArray = new BitArray(new []{ (int)_daciWirelessFlags });
+            var wifiStateBitArray = new BitArray(new []{ (int)DaciWirelessFlags });
             
             if (wifiStateBitArray.Get((int)masks.SupportedMask))
             {
