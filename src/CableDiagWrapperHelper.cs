@@ -43,9 +43,7 @@ namespace Torritix.TechHub.Plugins
             // The greedy first group captures the second-to-last comma-separated field of each
             // line. A line with fewer than two commas yields no id.
             var regex = new Regex(".*,(.*),.*");
-            var ids = regex.Matches(_wrapper.GetConfiguration()).Select(m => m.Groups[1]?.Value);
-
-            return ids.ToList();
+            return regex.Matches(_wrapper.GetConfiguration()).Select(m => m.Groups[1].Value).ToList();
         }
 
         /// <summary>

@@ -101,7 +101,7 @@ namespace Torritix.TechHub.Plugins
             // the first underscore parses as a CableName; any other id gives null. A prefixed id
             // with no underscore, such as "Cable_" alone, throws from the index, because the split
             // then has one element.
-            return (((dtpItemId.StartsWith("Cable_") && Enum.TryParse(typeof(CableName), dtpItemId.Split('_')[1], out object? type)) || dtpItemId.Equals("Cables_0")) ? "CABLES:0" : null);
+            return (((dtpItemId.StartsWith("Cable_") && Enum.TryParse(typeof(CableName), dtpItemId.Split('_')[1], out _)) || dtpItemId.Equals("Cables_0")) ? "CABLES:0" : null);
         }
 
         /// <summary>
@@ -261,12 +261,9 @@ namespace Torritix.TechHub.Plugins
 
                     _log.Debug($"{nameof(CableDiagnostic)}: Starting execution of {nameof(RunTestAsync)}: {progressData.OverallProgress}% done");
 
-                    //Setup Callback
-                    RunTestCallback? callback = RunTestcb;
-
                     // The mapped id may be null when itemId is not a recognised cable id, and it
                     // is passed on as is.
-                    CableWrapper.Run((int)testType, GetItemIdMappedValue(itemId), callback);
+                    CableWrapper.Run((int)testType, GetItemIdMappedValue(itemId), RunTestcb);
 
                     // Has to follow Run, because it reads the results that the wrapper produced
                     // for this test.

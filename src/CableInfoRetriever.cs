@@ -51,15 +51,15 @@ namespace Torritix.TechHub.Plugins
                         Description = "Cable",
                     }
                 };
-                r?.Info?.Capability.Add("Cable");
+                r.Info?.Capability.Add("Cable");
                 // Keeps only cables whose history is neither NotOperational nor UnAvailable, and
                 // whose current state is none of Good, NotOperational or UnAvailable. A cable that
                 // is bad in both history and current state is therefore excluded.
-                if (r?.Info?.CurrentState != CableState.NotOperational &&
-                    r?.Info?.HistoryState != CableState.NotOperational &&
-                    r?.Info?.CurrentState != CableState.UnAvailable &&
-                    r?.Info?.HistoryState != CableState.UnAvailable &&
-                    r?.Info?.CurrentState != CableState.Good)
+                if (r.Info?.CurrentState != CableState.NotOperational &&
+                    r.Info?.HistoryState != CableState.NotOperational &&
+                    r.Info?.CurrentState != CableState.UnAvailable &&
+                    r.Info?.HistoryState != CableState.UnAvailable &&
+                    r.Info?.CurrentState != CableState.Good)
                 {
                     results.Add(r);
                 }
@@ -86,8 +86,7 @@ namespace Torritix.TechHub.Plugins
 
                 foreach (var item in data)
                 {
-                    CommodityDataCommonFormat c = CommodityDataCommonFormat.GetCommonType<CableWireInfo>(new CableDiagnosticResult().Metadata, item.Info!, item.InstanceId!);
-                    result.Add(c);
+                    result.Add(CommodityDataCommonFormat.GetCommonType<CableWireInfo>(new CableDiagnosticResult().Metadata, item.Info!, item.InstanceId!));
                 }
 
                 return result;
